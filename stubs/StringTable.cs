@@ -1,0 +1,123 @@
+// Stand-in for the app's hidden string table. The real table is not decoded and its texts
+// are not replaced: each GetStringN() returns its own number in braces, "{N}", so the pages,
+// the server stand-in and the tests meet on the same values. GetString61() is the empty
+// string, as every caller uses it.
+namespace Resources
+{
+    public static class StringTable
+    {
+        static string S(int n) => "{" + n + "}";
+
+        public static string GetString61() => "";
+        public static string GetString79() => S(79);
+        public static string GetString80() => S(80);
+        public static string GetString81() => S(81);
+        public static string GetString82() => S(82);
+        public static string GetString83() => S(83);
+        public static string GetString84() => S(84);
+        public static string GetString85() => S(85);
+        public static string GetString86() => S(86);
+        public static string GetString87() => S(87);
+        public static string GetString88() => S(88);
+        public static string GetString89() => S(89);
+        public static string GetString90() => S(90);
+        public static string GetString91() => S(91);
+        public static string GetString92() => S(92);
+        public static string GetString93() => S(93);
+        public static string GetString94() => S(94);
+        public static string GetString95() => S(95);
+        public static string GetString96() => S(96);
+        public static string GetString97() => S(97);
+        public static string GetString98() => S(98);
+        public static string GetString99() => S(99);
+        public static string GetString100() => S(100);
+        public static string GetString101() => S(101);
+        public static string GetString102() => S(102);
+        public static string GetString103() => S(103);
+        public static string GetString104() => S(104);
+        public static string GetString105() => S(105);
+        public static string GetString106() => S(106);
+        public static string GetString107() => S(107);
+        public static string GetString108() => S(108);
+        public static string GetString109() => S(109);
+        public static string GetString110() => S(110);
+        public static string GetString111() => S(111);
+        public static string GetString112() => S(112);
+        public static string GetString113() => S(113);
+        public static string GetString114() => S(114);
+        public static string GetString115() => S(115);
+        public static string GetString116() => S(116);
+        public static string GetString117() => S(117);
+        public static string GetString118() => S(118);
+        public static string GetString119() => S(119);
+        public static string GetString120() => S(120);
+        public static string GetString121() => S(121);
+        public static string GetString122() => S(122);
+        public static string GetString123() => S(123);
+        public static string GetString124() => S(124);
+        public static string GetString125() => S(125);
+        public static string GetString126() => S(126);
+        public static string GetString127() => S(127);
+        public static string GetString128() => S(128);
+        public static string GetString129() => S(129);
+        public static string GetString130() => S(130);
+        public static string GetString131() => S(131);
+        public static string GetString132() => S(132);
+        public static string GetString133() => S(133);
+        public static string GetString134() => S(134);
+        public static string GetString135() => S(135);
+        public static string GetString136() => S(136);
+        public static string GetString137() => S(137);
+        public static string GetString138() => S(138);
+        public static string GetString139() => S(139);
+        public static string GetString140() => S(140);
+        public static string GetString141() => S(141);
+        public static string GetString142() => S(142);
+        public static string GetString143() => S(143);
+        public static string GetString144() => S(144);
+        public static string GetString145() => S(145);
+        public static string GetString146() => S(146);
+        public static string GetString147() => S(147);
+        public static string GetString148() => S(148);
+        public static string GetString149() => S(149);
+        public static string GetString150() => S(150);
+        public static string GetString151() => S(151);
+        public static string GetString152() => S(152);
+        public static string GetString153() => S(153);
+        public static string GetString154() => S(154);
+        public static string GetString155() => S(155);
+        public static string GetString156() => S(156);
+        public static string GetString157() => S(157);
+        public static string GetString158() => S(158);
+        public static string GetString159() => S(159);
+        public static string GetString160() => S(160);
+        public static string GetString161() => S(161);
+        public static string GetString162() => S(162);
+        public static string GetString163() => S(163);
+        public static string GetString164() => S(164);
+        public static string GetString165() => S(165);
+        public static string GetString166() => S(166);
+        public static string GetString167() => S(167);
+        public static string GetString168() => S(168);
+        public static string GetString169() => S(169);
+        public static string GetString170() => S(170);
+        public static string GetString171() => S(171);
+        public static string GetString172() => S(172);
+        public static string GetString173() => S(173);
+        public static string GetString174() => S(174);
+        public static string GetString175() => S(175);
+        public static string GetString176() => S(176);
+        public static string GetString177() => S(177);
+        public static string GetString178() => S(178);
+        public static string GetString179() => S(179);
+        public static string GetString180() => S(180);
+        public static string GetString181() => S(181);
+        public static string GetString182() => S(182);
+        public static string GetString183() => S(183);
+        public static string GetString184() => S(184);
+        public static string GetString185() => S(185);
+        public static string GetString186() => S(186);
+        public static string GetString187() => S(187);
+        public static string GetString188() => S(188);
+    }
+}
