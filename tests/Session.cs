@@ -118,5 +118,6 @@ public abstract class AppTest : IDisposable
     {
         app?.Dispose();
         server?.Dispose();
+        Directory.Delete(Data, true);
     }
 }
