@@ -351,6 +351,7 @@ namespace App.Views
                 if (!await 系统.信息框(StringTable.GetString176(), StringTable.GetString177(), StringTable.GetString178(), StringTable.GetString179(), 20))
                 {
                     程序.退出();
+                    return;
                 }
                 await 顺序更新.立即更新();
             }

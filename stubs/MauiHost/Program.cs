@@ -63,12 +63,11 @@ namespace MauiHost
         }
 
         /// <summary>
-        /// Reads the commands from standard input, one a line, runs each on the UI thread and then
-        /// shows the screen. The end of the input quits the app.
+        /// Reads the commands from standard input, one a line, and runs each on the UI thread. The end
+        /// of the input quits the app.
         /// </summary>
         static void ReadCommands(Application app)
         {
-            RunOnUi(Show);
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -84,7 +83,6 @@ namespace MauiHost
                     RunOnUi(() => Act(app, words));
                     Thread.Sleep(300);
                 }
-                RunOnUi(Show);
             }
             RunOnUi(app.Quit);
         }

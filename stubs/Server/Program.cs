@@ -86,7 +86,7 @@ static class Program
         string[] lines = request.Split('\n');
         switch (lines[0])
         {
-            case "login": return Text(Login(lines[1], lines[2], int.Parse(lines[3])));
+            case "login": return Text(Login(lines[1], lines[2], int.TryParse(lines[3], out int installed) ? installed : 0));
             case "version": return Text(version.ToString());
             case "list": return Text(files == null ? "" : string.Join("\n", Directory.GetFiles(files).Select(Path.GetFileName)));
             case "file": return File.ReadAllBytes(Path.Combine(files, Path.GetFileName(lines[1])));
