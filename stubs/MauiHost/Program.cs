@@ -44,7 +44,7 @@ namespace MauiHost
             window = (Window)((IApplication)app).CreateWindow(new ActivationState(context));
             window.PropertyChanged += (sender, e) => Attach(window.Page);
             window.ModalPushed += (sender, e) => Attach(e.Modal);
-            Attach(window.Page);
+            Show();
 
             new Thread(() => ReadCommands(app)) { IsBackground = true }.Start();
             // The screen is printed again whenever it changes.
