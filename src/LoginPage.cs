@@ -290,8 +290,8 @@ namespace App.Views
         void SaveLogin()
         {
             通信.配置.写密文(StringTable.GetString115(), StringTable.GetString106(), UserNameEntry.Text);
-            // The remember flag is always rewritten. The password is written only when remembering
-            // is on.
+            // The remember flag is always rewritten. The password is kept only when remembering is
+            // on; otherwise a password saved earlier is cleared.
             if (RememberSwitch.IsToggled)
             {
                 通信.配置.写密文(StringTable.GetString115(), StringTable.GetString118(), 通信.用户.登录密码);
@@ -299,6 +299,7 @@ namespace App.Views
             }
             else
             {
+                通信.配置.写密文(StringTable.GetString115(), StringTable.GetString118(), StringTable.GetString61());
                 通信.配置.写密文(StringTable.GetString115(), StringTable.GetString109(), StringTable.GetString119());
             }
             通信.配置.写密文(StringTable.GetString115(), StringTable.GetString110(), AutoLoginSwitch.IsToggled ? StringTable.GetString116() : StringTable.GetString119());
@@ -310,6 +311,8 @@ namespace App.Views
         async Task StartLogin()
         {
             await Task.Delay(100);
+            // A cancel during the delay has already cleared the account: the client is not started.
+            if (string.IsNullOrEmpty(通信.用户.登录账号)) return;
 
             通信.TTS = MathUtils.TTS;
             // The flag is reset before each attempt. Otherwise a cancel from an earlier attempt

@@ -25,7 +25,7 @@ public class LoginTests : AppTest
     }
 
     [Fact]
-    public void SignInShowsMainPage_AndSavesTheSettingsEncrypted()
+    public void SignInShowsMainPage_AndSavesTheSettingsEncrypted_RememberOffForgetsThePassword()
     {
         Server();
         Session app = App();
@@ -39,6 +39,12 @@ public class LoginTests : AppTest
         Assert.Equal("secret1", 通信.配置.读密文(StringTable.GetString115(), StringTable.GetString118(), ""));
         Assert.Equal("{116}", 通信.配置.读密文(StringTable.GetString115(), StringTable.GetString109(), ""));
         Assert.Equal("{119}", 通信.配置.读密文(StringTable.GetString115(), StringTable.GetString110(), ""));
+        // Signing in again with remember switched off forgets the saved password.
+        app = App();
+        app.Do("toggle 4", "tap 8");
+        app.Expect("== {174}");
+        app = App();
+        Assert.Contains("3 entry: {107} []\n4 switch: {109} [off]", app.Seen);
     }
 
     [Fact]
