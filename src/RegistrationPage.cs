@@ -62,15 +62,15 @@ namespace App.Views
 				Margin = new Thickness(0.0, 0.0, 0.0, 30.0),
 				HorizontalOptions = LayoutOptions.Center
 			});
-			Grid grid = new Grid
+			Grid accountTypeGrid = new Grid
 			{
 				Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
 			};
-			grid.RowDefinitions.Add(new RowDefinition
+			accountTypeGrid.RowDefinitions.Add(new RowDefinition
 			{
 				Height = GridLength.Auto
 			});
-			grid.ColumnDefinitions.Add(new ColumnDefinition
+			accountTypeGrid.ColumnDefinitions.Add(new ColumnDefinition
 			{
 				Width = new GridLength(1.0, GridUnitType.Star)
 			});
@@ -86,19 +86,19 @@ namespace App.Views
 			accountTypePicker.SelectedIndex = 0;
 			accountTypePicker.SelectedIndexChanged += OnAccountTypeChanged;
 			SemanticProperties.SetDescription(accountTypePicker, GetString83());
-			grid.Children.Add(accountTypePicker);
+			accountTypeGrid.Children.Add(accountTypePicker);
 			accountTypePicker.SetValue(Grid.RowProperty, 0);
 			accountTypePicker.SetValue(Grid.ColumnProperty, 0);
-			verticalStackLayout.Children.Add(grid);
-			Grid grid2 = new Grid
+			verticalStackLayout.Children.Add(accountTypeGrid);
+			Grid accountGrid = new Grid
 			{
 				Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
 			};
-			grid2.RowDefinitions.Add(new RowDefinition
+			accountGrid.RowDefinitions.Add(new RowDefinition
 			{
 				Height = GridLength.Auto
 			});
-			grid2.ColumnDefinitions.Add(new ColumnDefinition
+			accountGrid.ColumnDefinitions.Add(new ColumnDefinition
 			{
 				Width = new GridLength(1.0, GridUnitType.Star)
 			});
@@ -111,10 +111,10 @@ namespace App.Views
 				Keyboard = Keyboard.Numeric
 			};
 			SemanticProperties.SetDescription(accountEntry, GetString81());
-			grid2.Children.Add(accountEntry);
+			accountGrid.Children.Add(accountEntry);
 			accountEntry.SetValue(Grid.RowProperty, 0);
 			accountEntry.SetValue(Grid.ColumnProperty, 0);
-			verticalStackLayout.Children.Add(grid2);
+			verticalStackLayout.Children.Add(accountGrid);
 			sendCodeButton = new Button
 			{
 				Text = GetString84(),
@@ -128,15 +128,15 @@ namespace App.Views
 			sendCodeButton.Clicked += OnSendCodeClicked;
 			SemanticProperties.SetDescription(sendCodeButton, GetString85());
 			verticalStackLayout.Children.Add(sendCodeButton);
-			Grid grid3 = new Grid
+			Grid codeGrid = new Grid
 			{
 				Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
 			};
-			grid3.RowDefinitions.Add(new RowDefinition
+			codeGrid.RowDefinitions.Add(new RowDefinition
 			{
 				Height = GridLength.Auto
 			});
-			grid3.ColumnDefinitions.Add(new ColumnDefinition
+			codeGrid.ColumnDefinitions.Add(new ColumnDefinition
 			{
 				Width = new GridLength(1.0, GridUnitType.Star)
 			});
@@ -149,19 +149,19 @@ namespace App.Views
 				Keyboard = Keyboard.Numeric
 			};
 			SemanticProperties.SetDescription(codeEntry, GetString87());
-			grid3.Children.Add(codeEntry);
+			codeGrid.Children.Add(codeEntry);
 			codeEntry.SetValue(Grid.RowProperty, 0);
 			codeEntry.SetValue(Grid.ColumnProperty, 0);
-			verticalStackLayout.Children.Add(grid3);
-			Grid grid4 = new Grid
+			verticalStackLayout.Children.Add(codeGrid);
+			Grid passwordGrid = new Grid
 			{
 				Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
 			};
-			grid4.RowDefinitions.Add(new RowDefinition
+			passwordGrid.RowDefinitions.Add(new RowDefinition
 			{
 				Height = GridLength.Auto
 			});
-			grid4.ColumnDefinitions.Add(new ColumnDefinition
+			passwordGrid.ColumnDefinitions.Add(new ColumnDefinition
 			{
 				Width = new GridLength(1.0, GridUnitType.Star)
 			});
@@ -174,19 +174,19 @@ namespace App.Views
 				MinimumHeightRequest = 60.0
 			};
 			SemanticProperties.SetDescription(passwordEntry, GetString89());
-			grid4.Children.Add(passwordEntry);
+			passwordGrid.Children.Add(passwordEntry);
 			passwordEntry.SetValue(Grid.RowProperty, 0);
 			passwordEntry.SetValue(Grid.ColumnProperty, 0);
-			verticalStackLayout.Children.Add(grid4);
-			Grid grid5 = new Grid
+			verticalStackLayout.Children.Add(passwordGrid);
+			Grid confirmPasswordGrid = new Grid
 			{
 				Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
 			};
-			grid5.RowDefinitions.Add(new RowDefinition
+			confirmPasswordGrid.RowDefinitions.Add(new RowDefinition
 			{
 				Height = GridLength.Auto
 			});
-			grid5.ColumnDefinitions.Add(new ColumnDefinition
+			confirmPasswordGrid.ColumnDefinitions.Add(new ColumnDefinition
 			{
 				Width = new GridLength(1.0, GridUnitType.Star)
 			});
@@ -199,25 +199,25 @@ namespace App.Views
 				MinimumHeightRequest = 60.0
 			};
 			SemanticProperties.SetDescription(confirmPasswordEntry, GetString91());
-			grid5.Children.Add(confirmPasswordEntry);
+			confirmPasswordGrid.Children.Add(confirmPasswordEntry);
 			confirmPasswordEntry.SetValue(Grid.RowProperty, 0);
 			confirmPasswordEntry.SetValue(Grid.ColumnProperty, 0);
-			verticalStackLayout.Children.Add(grid5);
-			Grid grid6 = new Grid
+			verticalStackLayout.Children.Add(confirmPasswordGrid);
+			Grid buttonGrid = new Grid
 			{
 				Margin = new Thickness(0.0, 15.0, 0.0, 0.0),
 				ColumnSpacing = 15.0
 			};
-			grid6.RowDefinitions.Add(new RowDefinition
+			buttonGrid.RowDefinitions.Add(new RowDefinition
 			{
 				Height = GridLength.Auto
 			});
-			grid6.ColumnDefinitions.Add(new ColumnDefinition
+			buttonGrid.ColumnDefinitions.Add(new ColumnDefinition
 			{
 				Width = new GridLength(1.0, GridUnitType.Star)
 			});
 			// Two star columns split the row equally between the register and cancel buttons.
-			grid6.ColumnDefinitions.Add(new ColumnDefinition
+			buttonGrid.ColumnDefinitions.Add(new ColumnDefinition
 			{
 				Width = new GridLength(1.0, GridUnitType.Star)
 			});
@@ -241,13 +241,13 @@ namespace App.Views
 				FontSize = 18.0
 			};
 			cancelButton.Clicked += OnCancelClicked;
-			grid6.Children.Add(registerButton);
+			buttonGrid.Children.Add(registerButton);
 			registerButton.SetValue(Grid.RowProperty, 0);
 			registerButton.SetValue(Grid.ColumnProperty, 0);
-			grid6.Children.Add(cancelButton);
+			buttonGrid.Children.Add(cancelButton);
 			cancelButton.SetValue(Grid.RowProperty, 0);
 			cancelButton.SetValue(Grid.ColumnProperty, 1);
-			verticalStackLayout.Children.Add(grid6);
+			verticalStackLayout.Children.Add(buttonGrid);
 			base.Content = verticalStackLayout;
 		}
 
@@ -347,16 +347,16 @@ namespace App.Views
 			}
 			// The request prefix differs between phone and e-mail, and the account follows it
 			// directly.
-			string data = ((accountType == GetString81()) ? (GetString143() + account) : (GetString144() + account));
-			string text = 到文本(客户.同步请求(data, 20));
+			string request = ((accountType == GetString81()) ? (GetString143() + account) : (GetString144() + account));
+			string reply = 到文本(客户.同步请求(request, 20));
 			// The client is stopped after every request, whatever the reply.
 			客户.停止();
 			sendCodeButton.IsEnabled = true;
 			// Any reply other than the expected success string is shown to the user verbatim as
 			// the error message.
-			if (text != GetString138())
+			if (reply != GetString138())
 			{
-				await 信息框(text, GetString131(), GetString123(), null, 5);
+				await 信息框(reply, GetString131(), GetString123(), null, 5);
 				accountEntry.Focus();
 				return;
 			}
