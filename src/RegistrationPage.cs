@@ -338,7 +338,7 @@ namespace App.Views
 			// re-enabled on both the connection-failure and reply paths.
 			sendCodeButton.IsEnabled = false;
 			客户.启动();
-			if (!(await 客户.等待连接成功(3)))
+			if (!await 客户.等待连接成功(3))
 			{
 				客户.停止();
 				sendCodeButton.IsEnabled = true;
@@ -347,7 +347,7 @@ namespace App.Views
 			}
 			// The request prefix differs between phone and e-mail, and the account follows it
 			// directly.
-			string request = ((accountType == GetString81()) ? (GetString143() + account) : (GetString144() + account));
+			string request = accountType == GetString81() ? GetString143() + account : GetString144() + account;
 			string reply = 到文本(客户.同步请求(request, 20));
 			// The client is stopped after every request, whatever the reply.
 			客户.停止();
@@ -390,7 +390,7 @@ namespace App.Views
 			{
 				// Restores the label for the account type selected when the countdown ends, which
 				// may differ from the one in effect when it began.
-				sendCodeButton.Text = ((accountTypePicker.SelectedItem?.ToString() == GetString81()) ? GetString84() : GetString94());
+				sendCodeButton.Text = accountTypePicker.SelectedItem?.ToString() == GetString81() ? GetString84() : GetString94();
 				countdownCts?.Dispose();
 				countdownCts = null;
 			}
@@ -489,7 +489,7 @@ namespace App.Views
 				return;
 			}
 			客户.启动();
-			if (!(await 客户.等待连接成功(3)))
+			if (!await 客户.等待连接成功(3))
 			{
 				客户.停止();
 				registerButton.IsEnabled = true;
