@@ -442,14 +442,12 @@ namespace App.Views
         {
             // The page is replaced outright rather than pushed. The settings page receives this
             // instance so it can return to it.
-            SettingsPage settingsPage = new SettingsPage(this);
-            Application.Current.MainPage = settingsPage;
+            Application.Current.MainPage = new SettingsPage(this);
         }
 
         void OnHomeClicked(object? sender, EventArgs e)
         {
-            HomePage homePage = new HomePage(this);
-            Application.Current.MainPage = homePage;
+            Application.Current.MainPage = new HomePage(this);
         }
 
         async void OnComponentCheckClicked(object? sender, EventArgs e)
