@@ -187,7 +187,7 @@ namespace App.Views
         protected override bool OnBackButtonPressed()
         {
             // Returning true stops the default back navigation; the login page is shown instead.
-            Microsoft.Maui.Controls.Application.Current.MainPage = this.来源页;
+            Application.Current.MainPage = this.来源页;
             this.来源页.UserNameEntry.SetSemanticFocus();
             return true; // 拦截返回
         }
@@ -441,7 +441,7 @@ namespace App.Views
                     this.来源页.PasswordEntry.Text = 当前密码;
                     this.来源页.RememberSwitch.IsToggled = true;
                     this.来源页.AutoLoginSwitch.IsToggled = true;
-                    Microsoft.Maui.Controls.Application.Current.MainPage = this.来源页;
+                    Application.Current.MainPage = this.来源页;
                     // Called directly with null sender and args, so signing in starts without a
                     // tap.
                     this.来源页.OnLoginClicked(null, null);
@@ -470,7 +470,7 @@ namespace App.Views
                 this.倒计时取消.Dispose();
                 this.倒计时取消 = null;
             }
-            Microsoft.Maui.Controls.Application.Current.MainPage = this.来源页;
+            Application.Current.MainPage = this.来源页;
             // Focus is set a moment after the page swap, once the login page is showing.
             await Task.Delay(100);
             this.来源页.UserNameEntry.SetSemanticFocus();

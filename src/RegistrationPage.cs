@@ -257,7 +257,7 @@ namespace App.Views
 		/// </summary>
 		protected override bool OnBackButtonPressed()
 		{
-			Microsoft.Maui.Controls.Application.Current.MainPage = loginPage;
+			Application.Current.MainPage = loginPage;
 			loginPage.UserNameEntry.SetSemanticFocus();
 			return true;
 		}
@@ -514,7 +514,7 @@ namespace App.Views
 			// args.
 			loginPage.UserNameEntry.Text = account;
 			loginPage.PasswordEntry.Text = GetString61();
-			Microsoft.Maui.Controls.Application.Current.MainPage = loginPage;
+			Application.Current.MainPage = loginPage;
 			loginPage.OnLoginClicked(null, null);
 		}
 
@@ -529,7 +529,7 @@ namespace App.Views
 				countdownCts.Dispose();
 				countdownCts = null;
 			}
-			Microsoft.Maui.Controls.Application.Current.MainPage = loginPage;
+			Application.Current.MainPage = loginPage;
 			// Same delay as FocusPicker, so focus moves to the login page after it is shown.
 			await Task.Delay(100);
 			loginPage.UserNameEntry.SetSemanticFocus();
